@@ -129,6 +129,13 @@ namespace SdpFlashUpdater
             {
                 MessageBox.Show(e.Message, "SdpFlashUpdater", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            finally
+            {
+                foreach (SdpBase selected in sdpsToUpdate)
+                {
+                    selected.disconnect();
+                }
+            }
         }
 
         void flashLEDTimer_Elapsed(object sender, ElapsedEventArgs e)
@@ -152,6 +159,9 @@ namespace SdpFlashUpdater
             // image.
             GZipStream decompressStream = new GZipStream(Assembly.GetExecutingAssembly().GetManifestResourceStream("SdpFlashUpdater.REV" + NEW_FIRMWARE_REV + ".ldr.gz"), CompressionMode.Decompress);
             StreamReader imgStream = new StreamReader(decompressStream);
+            // The revision still holds this board's old value, which may already be 349, so it is
+            // cleared first: a write that throws before the read-back is then not taken for success.
+            this.iCodeRev = 0;
             try
             {
                 if (testonly)
@@ -172,6 +182,7 @@ namespace SdpFlashUpdater
             {
                 // This runs even when programming throws. The exception then reaches run()'s
                 // catch, which ends processing of any remaining boards.
+                imgStream.Dispose();
                 if (this.iCodeRev == NEW_FIRMWARE_REV)
                 {
                     MessageBox.Show("Update was successful!", "SdpFlashUpdater", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);

@@ -103,8 +103,9 @@ public class SdpFlashUpdaterTests : IDisposable
     [Fact]
     public void ReportsAFailedUpdateAndStops()
     {
+        // A board already at revision 349 but built earlier: its old revision must not pass for success.
         atPrompt = () => Directory.Delete(dir, true);
-        Run(new[] { Old16, Old256 }, new string[0], "Yes", "Yes");
+        Run(new[] { "SDP-A,16,1,0,1,349,Jul 10 2011,09:15:00", Old256 }, new string[0], "Yes", "Yes");
         Assert.Equal(3, boxes.Count);
         Assert.Equal("SdpFlashUpdater: Error occured while updating, your board may not be working!", boxes[1]);
         Assert.Contains("boards.txt", boxes[2]);
