@@ -104,7 +104,7 @@ namespace SdpFlashUpdater
                     // The builder is reused, so it is cleared to drop the previous board's text.
                     builder.Remove(0, builder.Length);
                     builder.AppendFormat("Warning! Running this will update the firmware on your board. Should this operation be interrupted or fail your board may become unusable. Ensure you are connected to a fault tolerant power supply. This process takes approximately 1 minute. Do not disconnect until the process is completed." +
-                    "" + "\n\n" + "Please contact support@boardvendor.example in case of any difficulties." + "\n\n" + "Firmware will be updated from firmware revision {0} {1} to {2} {3} on the flashing controller. " + "" + "\n\n" + "Do you wish to continue?", iCodeRev, sdpDate.ToString("MMM d yyyy HH:mm:ss"), NEW_FIRMWARE_REV, NEW_FW_DATE.ToString("MMM d yyyy HH:mm:ss"));
+                    "\n\n" + "Please contact support@boardvendor.example in case of any difficulties." + "\n\n" + "Firmware will be updated from firmware revision {0} {1} to {2} {3} on the flashing controller. " + "\n\n" + "Do you wish to continue?", iCodeRev, sdpDate.ToString("MMM d yyyy HH:mm:ss"), NEW_FIRMWARE_REV, NEW_FW_DATE.ToString("MMM d yyyy HH:mm:ss"));
 
                     // The LED blinks while the dialog is open so the user can tell which board the
                     // prompt refers to.
